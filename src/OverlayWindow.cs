@@ -82,7 +82,6 @@ public sealed class OverlayWindow : Window
 
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
     {
-        ReleaseMouseCapture();
         if (_live is { } line && _penColor is { } color)
             Document.AddStroke(new(line.Points.Select(p => new InkPoint(p.X, p.Y)).ToList(), color, PenThickness));
         else if (_erased is { } erased)
@@ -90,6 +89,7 @@ public sealed class OverlayWindow : Window
         _live = null;
         _erased = null;
         _boardBeforeErase = null;
+        ReleaseMouseCapture();
     }
 
     void EraseAt(Point point)
