@@ -37,14 +37,14 @@ static class CursorFactory
         {
             var dark = new SolidColorBrush(Color.FromRgb(15, 23, 42));
             var body = Geometry.Parse("M 9,22 L 24,7 L 28,11 L 13,26 Z");
-            var pocket = Geometry.Parse("M 3,28 L 9,22 L 13,26 Z");
+            var nib = Geometry.Parse("M 3,28 L 9,22 L 13,26 Z");
             var band = Geometry.Parse("M 21,10 L 25,14");
             ctx.DrawGeometry(Brushes.White, new Pen(dark, 1.8) { LineJoin = PenLineJoin.Round }, body);
-            ctx.DrawGeometry(nibBrush, new Pen(dark, 1.6) { LineJoin = PenLineJoin.Round }, pocket);
+            ctx.DrawGeometry(nibBrush, new Pen(dark, 1.6) { LineJoin = PenLineJoin.Round }, nib);
             ctx.DrawGeometry(null, new Pen(dark, 1.6), band);
         }
 
-        // The hotspot sits on the nib tip, the first point of the pocket path.
+        // The hotspot sits on the nib tip, the first point of the nib path.
         return CreateCursorFromVisual(visual, 3, 28);
     }
 
